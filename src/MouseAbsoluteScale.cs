@@ -12,7 +12,7 @@ public static class MouseAbsoluteScale
     public static uint ToAbsolute(int pixel, int screenSize)
     {
         if (screenSize <= 0 || pixel <= 0) return 0;
-        long v = ((long)pixel * MouseCoordinateMax + screenSize / 2L) / screenSize;
+        long v = ((long)pixel * (MouseCoordinateMax + 1L) + screenSize - 1L) / screenSize;
         return v > MouseCoordinateMax ? (uint)MouseCoordinateMax : (uint)v;
     }
 

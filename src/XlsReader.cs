@@ -377,7 +377,7 @@ public static class XlsReader
         return SingleByteCodepage.Decode(bytes.GetRange(0, count).ToArray(), codepage);
     }
 
-    private static IReadOnlyList<SourceRow> BuildSourceRows(SortedDictionary<int, SortedDictionary<int, string>> rows)
+    internal static IReadOnlyList<SourceRow> BuildSourceRows(SortedDictionary<int, SortedDictionary<int, string>> rows)
     {
         var result = new List<SourceRow>(rows.Count);
 
@@ -425,7 +425,7 @@ public static class XlsReader
         return result;
     }
 
-    private static void SetCell(
+    internal static void SetCell(
         SortedDictionary<int, SortedDictionary<int, string>> rows, int row, int column, string value)
     {
         if (row is < 0 or >= MaxRows || column is < 0 or >= MaxColumns)
@@ -449,7 +449,7 @@ public static class XlsReader
         {
             // The high 30 bits are a signed integer.
             var integer = (int)rk >> 2;
-            return integer;
+            return (rk & 0x1) != 0 ? integer / 100.0 : integer;
         }
 
         var raw = (long)(rk & 0xFFFFFFFC) << 32;
