@@ -56,6 +56,10 @@ public class SpreadsheetTests
 
         Assert.Equal(SpreadsheetReadStatus.Ok, XlsReader.TryReadFirstSheet(bytes, out var table));
         Assert.Equal(new[] { (1, "Łódź|Ša") }, Lines(table.Rows));
+
+        var vietnamese = Xls(Biff5, [Record(0x0042, U16(1258))], Record(0x0204, Cell(0, 0), U16(4), [0xDD, 0xDE, 0xF1, 0xFF]));
+        Assert.Equal(SpreadsheetReadStatus.Ok, XlsReader.TryReadFirstSheet(vietnamese, out table));
+        Assert.Equal(new[] { (1, "\u01AF\u0303\u00F1\u00FF") }, Lines(table.Rows));
     }
 
     [Fact]
