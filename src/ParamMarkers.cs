@@ -18,9 +18,8 @@ public static class ParamMarkers
 {
     private static readonly byte[] Word = { 0x50, 0x41, 0x52, 0x41, 0x4D };
 
-    private const byte VkShift = 0x10;
-    private const byte VkLeftShift = 0xA0;
-    private const byte VkRightShift = 0xA1;
+    private const ushort VkShift = 0x10;
+    private const ushort VkRightShift = 0xA1;
 
     public static IReadOnlyList<ParamSlot> Detect(IReadOnlyList<RecEvent> events)
     {
@@ -36,8 +35,8 @@ public static class ParamMarkers
                 continue;
             }
 
-            var vk = (byte)(events[i].WParam & 0xff);
-            if (vk is VkShift or VkLeftShift or VkRightShift)
+            var vk = (ushort)(events[i].WParam & 0xff);
+            if (vk is VkShift or RecordSampler.VkLeftShift or VkRightShift)
             {
                 continue;
             }
