@@ -1,7 +1,7 @@
 namespace AutoTask.Core;
 
 /// <summary>
-/// Detect-press batch of the recorder. <see cref="Sample"/> compares the
+/// Key-press detection of the recorder. <see cref="Sample"/> compares the
 /// current key-state snapshot against the previous snapshot and reports at
 /// most one event per call: the first key or mouse-button transition, or
 /// otherwise a mouse move when the cursor position changed.
