@@ -13,9 +13,6 @@ public static class PlaybackTiming
     public const int DoubleClickDelayMs = 200;
     public const int DoubleClickWindowMs = 500;
 
-    private const uint LeftDown = 0x0201;
-    private const uint LeftUp = 0x0202;
-
     /// <summary>Turbo plays back as fast as possible (the 100-speed extreme).</summary>
     public static bool IsTurbo(int speed) => speed >= MaxSpeed;
 
@@ -44,7 +41,7 @@ public static class PlaybackTiming
         for (var i = 0; i < events.Count; i++)
         {
             var msg = events[i].Msg;
-            if (msg == LeftDown)
+            if (msg == PlaybackMapping.WmLButtonDown)
             {
                 if (firstUpPending < 0)
                 {
@@ -54,7 +51,7 @@ public static class PlaybackTiming
                 continue;
             }
 
-            if (msg != LeftUp)
+            if (msg != PlaybackMapping.WmLButtonUp)
             {
                 firstUpPending = -1;
                 continue;
@@ -65,7 +62,7 @@ public static class PlaybackTiming
                 continue;
             }
 
-            if (i + 1 >= events.Count || events[i + 1].Msg != LeftDown)
+            if (i + 1 >= events.Count || events[i + 1].Msg != PlaybackMapping.WmLButtonDown)
             {
                 firstUpPending = -1;
                 continue;
