@@ -26,7 +26,7 @@ public sealed class ModeSession
     public bool HasEvents(AppTarget target) => _slots.Has(target);
 
     public IReadOnlyList<ParamSlot> ParamSlotsFor(AppTarget target) =>
-        target != default
+        target != AppTarget.Normal
             && _paramSlots.TryGetValue(target, out var slots)
                 ? slots
                 : Array.Empty<ParamSlot>();
