@@ -86,7 +86,7 @@ public static class PlaybackTiming
 
     private static int ScaledDelayMs(uint previousTime, uint nextTime, int speed)
     {
-        var elapsedLong = nextTime >= previousTime ? (long)(nextTime - previousTime) : 0L;
+        var elapsedLong = nextTime >= previousTime ? nextTime - previousTime : 0L;
         var elapsedMs = elapsedLong > int.MaxValue ? int.MaxValue : (int)elapsedLong;
 
         if (IsTurbo(speed))

@@ -68,7 +68,6 @@ public sealed class RecordSampler
         }
 
         RecEvent? buttonEvent = null;
-        bool moved;
 
         for (var vk = 1; vk < 255; vk++)
         {
@@ -89,7 +88,7 @@ public sealed class RecordSampler
             break;
         }
 
-        moved = _lastX != cursorX || _lastY != cursorY;
+        var moved = _lastX != cursorX || _lastY != cursorY;
         _lastX = cursorX;
         _lastY = cursorY;
 

@@ -528,7 +528,7 @@ public static class XlsReader
             offset += 4;
         }
 
-        var byteCount = (int)(wide ? characterCount * 2 : characterCount);
+        var byteCount = wide ? characterCount * 2 : characterCount;
         var available = Math.Max(0, Math.Min(byteCount, body.Length - offset));
         var text = wide
             ? Encoding.Unicode.GetString(body.Slice(offset, available))
