@@ -7,7 +7,7 @@ public class FileTests
     [Fact]
     public void Ole2_streams_of_a_real_xls_come_back_by_name()
     {
-        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "table.xls"));
+        var bytes = File.ReadAllBytes(TestWorkbook.Fixture);
 
         Assert.True(Ole2Reader.LooksLikeOle2(bytes));
         Assert.True(Ole2Reader.TryRead(bytes, out var file));
@@ -21,7 +21,7 @@ public class FileTests
     [Fact]
     public void Ole2_rejects_other_and_damaged_input()
     {
-        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "table.xls"));
+        var bytes = File.ReadAllBytes(TestWorkbook.Fixture);
 
         Assert.False(Ole2Reader.LooksLikeOle2("PK"u8));
         Assert.False(Ole2Reader.TryRead(bytes[..600], out _));

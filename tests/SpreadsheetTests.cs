@@ -6,8 +6,6 @@ namespace AutoTask.Core.Tests;
 
 public class SpreadsheetTests
 {
-    private static readonly string Fixture = Path.Combine(AppContext.BaseDirectory, "data", "table.xls");
-
     [Fact]
     public void Xls_saved_by_LibreOffice_reads_as_the_param_table()
     {

@@ -11,6 +11,9 @@ internal static class TestWorkbook
     public const ushort Biff5 = 0x0500;
     public const ushort Biff8 = 0x0600;
 
+    /// <summary>The table.xls fixture that LibreOffice saved.</summary>
+    public static readonly string Fixture = Path.Combine(AppContext.BaseDirectory, "data", "table.xls");
+
     private const int SectorSize = 512;
     private const uint EndOfChain = 0xFFFFFFFE;
 
